@@ -136,6 +136,23 @@ namespace AssinadorNFCeApi.Controllers
         public string? CST { get; set; }
     }
 
+    public class ICMSSN
+    {
+        public string? CSOSN { get; set; }
+    }
+
+    public class Emit { }
+
+    public class Dest { }
+
+    public class RefNF { }
+
+    public class Prod { }
+
+    public class Transporta { }
+
+    public class Vol { }
+
     public class Total
     {
         public TotalICMS ICMSTot { get; set; } = new TotalICMS();
