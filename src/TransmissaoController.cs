@@ -125,6 +125,7 @@ namespace AssinadorNFCeApi.Controllers
                 var endpoint = req.TpAmb == 1
                     ? "https://nfce.fazenda.sp.gov.br/ws/NFeAutorizacao4.asmx"
                     : "https://homologacao.nfce.fazenda.sp.gov.br/ws/NFeAutorizacao4.asmx";
+                endpoint = Environment.GetEnvironmentVariable("SEFAZ_URL") ?? endpoint;
                 var content = new StringContent(soapEnvelope, utf8SemBOM, "application/soap+xml");
 
                 var response = await client.PostAsync(endpoint, content);

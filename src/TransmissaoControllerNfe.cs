@@ -179,6 +179,7 @@ namespace AssinadorNFCeApi.Controllers
                     string endpoint = req.TpAmb == 1
                         ? "https://nfe.fazenda.sp.gov.br/ws/nfeautorizacao4.asmx"
                         : "https://homologacao.nfe.fazenda.sp.gov.br/ws/nfeautorizacao4.asmx";
+                    endpoint = Environment.GetEnvironmentVariable("SEFAZ_URL") ?? endpoint;
 
                     using (var client = new HttpClient(handler))
                     {

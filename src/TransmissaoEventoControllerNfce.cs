@@ -34,6 +34,7 @@ namespace AssinadorNFCeApi.Controllers
                 string endpoint = req.TpAmb == 1
                     ? "https://nfce.fazenda.sp.gov.br/ws/nferecepcaoevento4.asmx"
                     : "https://homologacao.nfce.fazenda.sp.gov.br/ws/nferecepcaoevento4.asmx";
+                endpoint = Environment.GetEnvironmentVariable("SEFAZ_URL") ?? endpoint;
                 string soapAction = "http://www.portalfiscal.inf.br/nfe/wsdl/NFeRecepcaoEvento4/nfeRecepcaoEvento";
 
 
