@@ -85,7 +85,7 @@ namespace AssinadorNFCeApi.Controllers
                     cert = new X509Certificate2(
                         request.CaminhoCertificado,
                         request.SenhaCertificado,
-                        X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet
+                        X509KeyStorageFlags.MachineKeySet
                     );
                 }
 

@@ -82,7 +82,7 @@ namespace AssinadorNFCeApi.Controllers
             return new X509Certificate2(
                 path,
                 senha,
-                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet
+                X509KeyStorageFlags.MachineKeySet
             );
         }
 

@@ -109,7 +109,7 @@ namespace AssinadorNFCeApi.Controllers
                     cert = new X509Certificate2(
                         req.CertificadoPath,
                         req.Senha,
-                        X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                        X509KeyStorageFlags.MachineKeySet);
                 }
                 
                 if (cert == null)

@@ -127,7 +127,7 @@ namespace AssinadorNFCeApi.Controllers
                     if (!System.IO.File.Exists(req.CertificadoPath))
                         return BadRequest(new { sucesso = false, detalhe = "Arquivo do certificado A1 não encontrado." });
 
-                    cert = new X509Certificate2(req.CertificadoPath, req.Senha, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                    cert = new X509Certificate2(req.CertificadoPath, req.Senha, X509KeyStorageFlags.MachineKeySet);
                 }
 
                 if (cert == null) throw new Exception("Certificado não carregado.");

@@ -61,7 +61,7 @@ namespace AssinadorNFCeApi.Controllers
                 else
                 {
                     if (!System.IO.File.Exists(req.CertificadoPath)) throw new Exception("Arquivo do certificado A1 não encontrado.");
-                    cert = new X509Certificate2(req.CertificadoPath, req.Senha, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+                    cert = new X509Certificate2(req.CertificadoPath, req.Senha, X509KeyStorageFlags.MachineKeySet);
                 }
 
                 // 5. Transmissão
