@@ -143,7 +143,7 @@ namespace AssinadorNFCeApi.Controllers
                 string cscId = request.csc.Trim().ToUpperInvariant();
                 string cscNumeric = cscOriginal.Replace("-", "").Trim(); // Segredo numérico
 
-                string cscIdToken = request.idToken?.Trim() ?? "000001";
+                string cscIdToken = string.IsNullOrWhiteSpace(request.idToken) ? "000001" : request.idToken.Trim();
                 cscIdToken = cscIdToken.PadLeft(6, '0'); 
                 string idToken = int.Parse(cscIdToken).ToString();
                 
@@ -234,7 +234,7 @@ namespace AssinadorNFCeApi.Controllers
                 {
                     Success = true,
                     XmlAssinado = xmlDoc.OuterXml,
-                    QrCode = qrCodeBaseStr,
+                    QrCode = qrCodeFinalStr,
                     cscId = cscOriginal,
                     idToken = idToken,
                     cHashQRCode = cHashQRCode,
