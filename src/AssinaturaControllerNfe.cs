@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
+using AssinadorNFCeApi.Services;
 
 namespace AssinadorNFCeApi.Controllers
 {
@@ -169,6 +170,7 @@ namespace AssinadorNFCeApi.Controllers
                     
                     if (!string.IsNullOrEmpty(request.CaminhoArquivoXml))
                     {
+                        request.CaminhoArquivoXml = PastaXml.Resolver(request.CaminhoArquivoXml);
                         System.IO.File.WriteAllText(request.CaminhoArquivoXml, finalXmlStr, new UTF8Encoding(false));
                         Console.WriteLine("[DEBUG] Arquivo atualizado em: " + request.CaminhoArquivoXml);
                     }

@@ -25,6 +25,7 @@ namespace AssinadorNFCeApi.Controllers
 
             try
             {
+                req.CaminhoXml = PastaXml.Resolver(req.CaminhoXml);
                 // 1. Encapsula o XML assinado num envelope de lote
                 var docAssinado = new XmlDocument { PreserveWhitespace = true };
                 docAssinado.LoadXml(req.XmlAssinado);

@@ -27,6 +27,7 @@ namespace AssinadorNFCeApi.Controllers
 
             try
             {
+                req.CaminhoXml = PastaXml.Resolver(req.CaminhoXml);
                 // 1. Preparar o XML (Embrulhar no Lote e Limpar)
                 var docAssinado = new System.Xml.XmlDocument { PreserveWhitespace = true };
                 docAssinado.LoadXml(req.XmlAssinado);

@@ -28,6 +28,7 @@ namespace AssinadorNFCeApi.Controllers
 
             try
             {
+                req.CaminhoXml = PastaXml.Resolver(req.CaminhoXml);
                 // 1. Endpoint de Recepção de Evento (NFeRecepcaoEvento 4.0)
                 // Prod: https://nfce.fazenda.sp.gov.br/ws/nferecepcaoevento4.asmx
                 // Homolog: https://homologacao.nfce.fazenda.sp.gov.br/ws/nferecepcaoevento4.asmx

@@ -27,6 +27,7 @@ namespace AssinadorNFCeApi.Controllers
             X509Certificate2? cert = null;
             try
             {
+                req.CaminhoXml = PastaXml.Resolver(req.CaminhoXml);
                 // 1. Configuração de Ambiente SEFAZ-SP
                 string endpoint = req.TpAmb == 1
                     ? "https://nfe.fazenda.sp.gov.br/ws/nferecepcaoevento4.asmx"

@@ -20,6 +20,7 @@ namespace AssinadorNFCeApi.Tests
 
         public static readonly X509Certificate2 Certificado;
         public static readonly string CaminhoPfx = Path.Combine(Path.GetTempPath(), $"a1-{Guid.NewGuid():N}.pfx");
+        public static readonly string PastaDosXml = Path.Combine(Path.GetTempPath(), $"xml-{Guid.NewGuid():N}");
         public static readonly HttpClient Cliente;
 
         static Apoio()
@@ -35,6 +36,7 @@ namespace AssinadorNFCeApi.Tests
             sefaz.StartServer();
             Environment.SetEnvironmentVariable("SEFAZ_URL", sefaz.CreateClient().BaseAddress!.ToString());
 
+            Environment.SetEnvironmentVariable("PASTA_XML", PastaDosXml);
             Cliente = new WebApplicationFactory<Program>().CreateClient();
         }
 

@@ -12,9 +12,9 @@ namespace AssinadorNFCeApi.Tests
         public async Task NFCe_assinada_com_A1_tem_assinatura_qrcode_e_arquivo()
         {
             string chave = NovaChave("65");
-            string arquivo = Path.Combine(Path.GetTempPath(), $"nfce-{chave}.xml");
+            string arquivo = Path.Combine(PastaDosXml, $"nfce-{chave}.xml");
 
-            var (resposta, corpo) = await Post("api/Assinatura/assinar", PedidoAssinatura(Nfe(chave, IcmsSn102), caminhoArquivoXml: arquivo));
+            var (resposta, corpo) = await Post("api/Assinatura/assinar", PedidoAssinatura(Nfe(chave, IcmsSn102), caminhoArquivoXml: $"nfce-{chave}.xml"));
 
             Assert.Equal(200, (int)resposta.StatusCode);
             string xml = corpo["xmlAssinado"].GetString()!;
@@ -67,6 +67,7 @@ namespace AssinadorNFCeApi.Tests
         public static TheoryData<string, object, string> PedidosInvalidos()
         {
             string chave = NovaChave("55");
+            string fora = Path.Combine(Path.GetTempPath(), $"fora-{chave}.xml");
             return new()
             {
                 { "api/Assinatura/assinar", new { XmlOriginal = "" }, "Requisição inválida." },
@@ -74,7 +75,9 @@ namespace AssinadorNFCeApi.Tests
                 { "api/AssinaturaNfe/assinar", new { certificadoTipo = 1, XmlOriginal = Nfe(chave, Icms00), CaminhoCertificado = "/nao/existe.pfx" }, "Arquivo do certificado A1 não encontrado." },
                 { "api/Assinatura/assinar", PedidoAssinatura(Nfe(NovaChave("65"), IcmsSn102), ambiente: "3"), "Ambiente inválido" },
                 { "api/AssinaturaEventoNfce/assinarEventoNFce", PedidoAssinatura(Cancelamento(chave, "1").Replace($" Id=\"ID110111{chave}01\"", "")), "Atributo 'Id' da tag <infEvento> está vazio." },
-                { "api/AssinaturaNfe/assinar", new { certificadoTipo = 2, certificadoA3ID = "SERIAL-INEXISTENTE", XmlOriginal = Nfe(chave, Icms00) }, "Certificado A3 'SERIAL-INEXISTENTE' não encontrado." }
+                { "api/AssinaturaNfe/assinar", new { certificadoTipo = 2, certificadoA3ID = "SERIAL-INEXISTENTE", XmlOriginal = Nfe(chave, Icms00) }, "Certificado A3 'SERIAL-INEXISTENTE' não encontrado." },
+                { "api/AssinaturaNfe/assinar", PedidoAssinatura(Nfe(chave, Icms00), caminhoArquivoXml: fora), "O caminho do XML deve ficar dentro da pasta" },
+                { "api/Assinatura/assinar", PedidoAssinatura(Nfe(NovaChave("65"), IcmsSn102), caminhoArquivoXml: fora), "O caminho do XML deve ficar dentro da pasta" }
             };
         }
 

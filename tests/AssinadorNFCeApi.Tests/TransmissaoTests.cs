@@ -32,7 +32,7 @@ namespace AssinadorNFCeApi.Tests
         public async Task Documento_autorizado_vira_nfeProc_assinado_gravado_e_legivel(string mod, string cstOuCsosn)
         {
             string chave = NovaChave(mod);
-            string arquivo = Path.Combine(Path.GetTempPath(), $"proc-{chave}.xml");
+            string arquivo = Path.Combine(PastaDosXml, $"proc-{chave}.xml");
             string assinado = await Assinar(Rotas[mod].Assinar, Nfe(chave, Rotas[mod].Icms));
 
             var (resposta, corpo) = await Post(Rotas[mod].Enviar, PedidoEnvio(assinado, caminhoXml: arquivo));
@@ -72,6 +72,23 @@ namespace AssinadorNFCeApi.Tests
             Assert.Equal(new[] { "evento", "retEvento" }, proc.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.LocalName));
             Assert.True(AssinaturaConfere(proc.OuterXml, "infEvento"));
             Assert.Equal(chave, proc.GetElementsByTagName("chNFe", Ns)[1]!.InnerText);
+        }
+
+        [Theory]
+        [InlineData("Transmissao/enviar", NFCe)]
+        [InlineData("api/TransmissaoNfe/enviarNFe", NFe)]
+        [InlineData("api/TransmissaoEventoNfce/enviarEventoNFce", NFCe)]
+        [InlineData("api/TransmissaoEventoNfe/enviarEventoNFe", NFe)]
+        public async Task Caminho_fora_da_pasta_dos_xml_nao_e_gravado_nem_transmitido(string rota, string mod)
+        {
+            string fora = Path.Combine(Path.GetTempPath(), $"fora-{Guid.NewGuid():N}.xml");
+            string assinado = await Assinar(Rotas[mod].Assinar, Nfe(NovaChave(mod), Rotas[mod].Icms));
+
+            var (resposta, corpo) = await Post(rota, PedidoEnvio(assinado, caminhoXml: fora));
+
+            Assert.Equal(500, (int)resposta.StatusCode);
+            Assert.Contains("O caminho do XML deve ficar dentro da pasta", corpo["motivo"].GetString());
+            Assert.False(File.Exists(fora));
         }
 
         [Fact]
