@@ -136,13 +136,7 @@ namespace AssinadorNFCeApi.Controllers
                 // 3. GERAÇÃO DO QR CODE (v2.00 - Antes de anexar ao XML)
                 // =====================================================================================
                 
-                // Extrai o DigestValue do XML assinado
-                // Usamos o namespace real do XMLDSig: http://www.w3.org/2000/09/xmldsig#
-                string cDigVal = (signatureNode.GetElementsByTagName("DigestValue", "http://www.w3.org/2000/09/xmldsig#").Item(0)?.InnerText.Trim() ?? "");
-
                 string cscOriginal = request.csc.Trim();
-                string cscId = request.csc.Trim().ToUpperInvariant();
-                string cscNumeric = cscOriginal.Replace("-", "").Trim(); // Segredo numérico
 
                 string cscIdToken = string.IsNullOrWhiteSpace(request.idToken) ? "000001" : request.idToken.Trim();
                 cscIdToken = cscIdToken.PadLeft(6, '0'); 
@@ -172,7 +166,6 @@ namespace AssinadorNFCeApi.Controllers
                 }
                 
                 string vNF = xmlDoc.SelectSingleNode("//nfe:ICMSTot/nfe:vNF", nsmgr)?.InnerText.Trim() ?? "0.00";
-                string vICMSStr = xmlDoc.SelectSingleNode("//nfe:ICMSTot/nfe:vICMS", nsmgr)?.InnerText.Trim() ?? "0.00";
 
                 // Concatena tudo SEM o cHashQRCode
                 string qrCodeBaseStr = $"{cNF_chave_base}|{tpVer}|{tpAmbStr}|{idToken}{cscOriginal}";
@@ -182,7 +175,6 @@ namespace AssinadorNFCeApi.Controllers
                 qrCodeBaseStr = qrCodeBaseStr.Trim();
                 
                 // Calcula o SHA1 da string montada
-                byte[] qrBytes = new UTF8Encoding(false).GetBytes(qrCodeBaseStr);
                 string cHashQRCode;
                 
                 if (request.certificadoTipo == 2) {
