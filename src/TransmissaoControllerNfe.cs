@@ -167,7 +167,7 @@ namespace AssinadorNFCeApi.Controllers
                     handler.ServerCertificateCustomValidationCallback = (message, srvCert, chain, errors) => { return true; };
                     if (req.TpAmb == 2) // Só desliga validação se for homologação
                     {
-                        handler.ServerCertificateCustomValidationCallback = (a, b, c, d) => { return true; };
+                        handler.ServerCertificateCustomValidationCallback = (message, srvCert, chain, errors) => { return true; };
                     }
                     else
                     {

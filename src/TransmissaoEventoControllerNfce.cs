@@ -74,7 +74,7 @@ namespace AssinadorNFCeApi.Controllers
                 {
                     handler.ClientCertificates.Add(cert);
                     handler.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
-                    handler.ServerCertificateCustomValidationCallback = (message, a, chain, errors) => { return req.TpAmb == 2 || errors == System.Net.Security.SslPolicyErrors.None; };
+                    handler.ServerCertificateCustomValidationCallback = (message, srvCert, chain, errors) => { return req.TpAmb == 2 || errors == System.Net.Security.SslPolicyErrors.None; };
 
                     using (var client = new HttpClient(handler))
                     {
